@@ -692,16 +692,16 @@ namespace SQLDBRestore
                                 }
                             }
                         }
-                        LogFileCollection logFiles = db.LogFiles;
-                        foreach (LogFile g in logFiles)
+                    }
+                    LogFileCollection logFiles = db.LogFiles;
+                    foreach (LogFile g in logFiles)
+                    {
+                        grdMoveFileNames.Rows.Add(g.Name);
+                        for (int i = 0; i < grdMoveFileNames.Rows.Count; i++)
                         {
-                            grdMoveFileNames.Rows.Add(g.Name);
-                            for (int i = 0; i < grdMoveFileNames.Rows.Count; i++)
+                            if (grdMoveFileNames.Rows[i].Cells[0].Value.ToString() == g.Name)
                             {
-                                if (grdMoveFileNames.Rows[i].Cells[0].Value.ToString() == g.Name)
-                                {
-                                    grdMoveFileNames.Rows[i].Cells[1].Value = g.FileName;
-                                }
+                                grdMoveFileNames.Rows[i].Cells[1].Value = g.FileName;
                             }
                         }
                     }
