@@ -124,9 +124,9 @@ namespace Microsoft.SqlServer.Management.Smo
     {
     }
 
-    public class DataFile
+    public abstract class DatabaseFile
     {
-        internal DataFile(XElement file)
+        internal DatabaseFile(XElement file)
         {
             Name = (string)file.Attribute("name");
             FileName = (string)file.Attribute("filename");
@@ -134,22 +134,24 @@ namespace Microsoft.SqlServer.Management.Smo
 
         public string Name { get; private set; }
         public string FileName { get; private set; }
+    }
+
+    public class DataFile : DatabaseFile
+    {
+        internal DataFile(XElement file) : base(file)
+        {
+        }
     }
 
     public class LogFileCollection : List<LogFile>
     {
     }
 
-    public class LogFile
+    public class LogFile : DatabaseFile
     {
-        internal LogFile(XElement file)
+        internal LogFile(XElement file) : base(file)
         {
-            Name = (string)file.Attribute("name");
-            FileName = (string)file.Attribute("filename");
         }
-
-        public string Name { get; private set; }
-        public string FileName { get; private set; }
     }
 
     public enum DeviceType
