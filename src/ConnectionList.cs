@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.Data;
 using System.Drawing;
 using System.IO;
@@ -10,7 +9,6 @@ namespace SQLDBRestore
     public class ConnectionList : Form
     {
         #region declarations
-        private IContainer components;
         private DataGridView grdConnections;
         private Button btnOK;
         private Button btnCancel;
@@ -19,18 +17,8 @@ namespace SQLDBRestore
         private readonly string _connectionsFile = Path.Combine(Application.StartupPath, "Connections.xml");
         #endregion
 
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && components != null)
-            {
-                components.Dispose();
-            }
-            base.Dispose(disposing);
-        }
-
         private void InitializeComponent()
         {
-            this.components = new Container();
             this.grdConnections = new DataGridView();
             this.btnOK = new Button();
             this.btnCancel = new Button();

@@ -10,7 +10,6 @@ namespace SQLDBRestore
     public class FileSelectDialog : Form
     {
         #region declarations
-        private IContainer components;
         private TreeView trvFiles;
         private Button btnOK;
         private Button btnCancel;
@@ -36,18 +35,8 @@ namespace SQLDBRestore
         [DllImport("mpr.dll")]
         private static extern int WNetCancelConnection2(string lpName, int dwFlags, bool fForce);
 
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && components != null)
-            {
-                components.Dispose();
-            }
-            base.Dispose(disposing);
-        }
-
         private void InitializeComponent()
         {
-            this.components = new Container();
             this.trvFiles = new TreeView();
             this.btnOK = new Button();
             this.btnCancel = new Button();
