@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using Microsoft.SqlServer.Management.Smo;
 using Xunit;
 
 namespace SQLDBRestore.Tests
@@ -88,11 +87,12 @@ namespace SQLDBRestore.Tests
             Ui.Get<CheckBox>(_form, check).Checked = true;
             Ui.WhenShown(f => f is FileSelectDialog, f =>
             {
-                var share = Ui.Get<TreeView>(f, "trvFiles").Nodes.Cast<TreeNode>().Single(n => n.Text == @"\\SQLBOX\D$");
+                var tree = Ui.Get<TreeView>(f, "trvFiles");
+                var share = tree.Nodes.Cast<TreeNode>().Single(n => n.Text == @"\\SQLBOX\D$");
                 share.Expand();
                 var folder = share.Nodes.Cast<TreeNode>().Single(n => n.Text == "Backup");
                 folder.Expand();
-                Ui.Get<TreeView>(f, "trvFiles").SelectedNode = folder.Nodes.Cast<TreeNode>().Single(n => n.Text == fileName);
+                tree.SelectedNode = folder.Nodes.Cast<TreeNode>().Single(n => n.Text == fileName);
                 Ui.Get<Button>(f, "btnOK").PerformClick();
             });
             Assert.Null(Ui.MessageShown(() => Ui.Get<Button>(_form, button).PerformClick()));
