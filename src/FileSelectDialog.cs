@@ -102,12 +102,14 @@ namespace SQLDBRestore
         }
 
         /// <summary>
-        /// Logs on to the server with the remote login, shows its drive shares \\server\A$ ... \\server\Z$
-        /// that exist, and cancels the logon when the dialog closes. A failed logon throws.
+        /// Logs on to the server's machine (its name without the instance part) with the remote login,
+        /// shows its drive shares \\machine\A$ ... \\machine\Z$ that exist, and cancels the logon when
+        /// the dialog closes. A failed logon throws.
         /// </summary>
         public DialogResult ShowDialog(Server server, string remoteUser, string remotePass)
         {
-            var ipcShare = string.Format(@"\\{0}\IPC$", server.Name);
+            var machine = server.Name.Split('\\')[0];
+            var ipcShare = string.Format(@"\\{0}\IPC$", machine);
             var result = WNetAddConnection2(new NetResource { lpRemoteName = ipcShare }, remotePass, remoteUser, 0);
             if (result != 0)
             {
@@ -117,7 +119,7 @@ namespace SQLDBRestore
             {
                 for (var drive = 'A'; drive <= 'Z'; drive++)
                 {
-                    var share = string.Format(@"\\{0}\{1}$", server.Name, drive);
+                    var share = string.Format(@"\\{0}\{1}$", machine, drive);
                     if (Directory.Exists(share))
                     {
                         trvFiles.Nodes.Add(FolderNode(share));

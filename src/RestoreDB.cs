@@ -731,13 +731,11 @@ namespace SQLDBRestore
                     {
                         // The dialog returns a UNC path to an administrative share, and the server
                         // must see it as a local path. Example: "\\SRV\D$\bak\x.bak" becomes
-                        // "\\SRV\D:\bak\x.bak", then "\\\D:\bak\x.bak" once the server name is
-                        // removed, then "D:\bak\x.bak" once the three leading backslashes go. The
-                        // steps must run in this order.
+                        // "D$\bak\x.bak" once "\\SRV\" is removed, then "D:\bak\x.bak" once the
+                        // share's "$" is a colon.
                         var fileName = ofd.Show();
-                        fileName = fileName.Replace("$", ":");
-                        fileName = fileName.Replace(_serverName ?? string.Empty, String.Empty);
-                        fileName = fileName.Replace("\\\\\\", string.Empty);
+                        fileName = fileName.Substring(fileName.IndexOf('\\', 2) + 1);
+                        fileName = fileName.Substring(0, 1) + ":" + fileName.Substring(2);
                         txtDiffFile.Text = fileName;
                         var restore = new Restore();
                         restore.Devices.AddDevice(fileName, DeviceType.File);
@@ -784,9 +782,8 @@ namespace SQLDBRestore
                         // Same UNC-to-local rewrite as for the diff file. Example:
                         // "\\SRV\E$\f.bak" becomes "E:\f.bak".
                         var fileName = ofd.Show();
-                        fileName = fileName.Replace("$", ":");
-                        fileName = fileName.Replace(_serverName ?? string.Empty, String.Empty);
-                        fileName = fileName.Replace("\\\\\\", string.Empty);
+                        fileName = fileName.Substring(fileName.IndexOf('\\', 2) + 1);
+                        fileName = fileName.Substring(0, 1) + ":" + fileName.Substring(2);
                         txtFullBackupFile.Text = fileName;
                     }
                 }

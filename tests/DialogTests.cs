@@ -82,34 +82,43 @@ namespace SQLDBRestore.Tests
             _form.Dispose();
         }
 
-        private void PickFile(string check, string button, string fileName)
+        /// <summary>
+        /// Picks the file at the given path below \\SQLBOX\D$, a folder at a time.
+        /// </summary>
+        private void PickFile(string check, string button, string path)
         {
             Ui.Get<CheckBox>(_form, check).Checked = true;
             Ui.WhenShown(f => f is FileSelectDialog, f =>
             {
                 var tree = Ui.Get<TreeView>(f, "trvFiles");
-                var share = tree.Nodes.Cast<TreeNode>().Single(n => n.Text == @"\\SQLBOX\D$");
-                share.Expand();
-                var folder = share.Nodes.Cast<TreeNode>().Single(n => n.Text == "Backup");
-                folder.Expand();
-                tree.SelectedNode = folder.Nodes.Cast<TreeNode>().Single(n => n.Text == fileName);
+                var node = tree.Nodes.Cast<TreeNode>().Single(n => n.Text == @"\\SQLBOX\D$");
+                foreach (var name in path.Split('\\'))
+                {
+                    node.Expand();
+                    node = node.Nodes.Cast<TreeNode>().Single(n => n.Text == name);
+                }
+                tree.SelectedNode = node;
                 Ui.Get<Button>(f, "btnOK").PerformClick();
             });
             Assert.Null(Ui.MessageShown(() => Ui.Get<Button>(_form, button).PerformClick()));
         }
 
-        [Fact]
-        public void FullBackupFile_IsPickedAsTheServersLocalPath()
+        [Theory]
+        [InlineData(@"Backup\Sales_full.bak")]
+        [InlineData(@"Backup\SQLBOX_Old\Sales_full.bak")]
+        public void FullBackupFile_IsPickedAsTheServersLocalPath(string path)
         {
-            PickFile("chkFromFullBackup", "btnSelectBackupFile", "Sales_full.bak");
-            Assert.Equal(@"D:\Backup\Sales_full.bak", Ui.Get<TextBox>(_form, "txtFullBackupFile").Text);
+            PickFile("chkFromFullBackup", "btnSelectBackupFile", path);
+            Assert.Equal(@"D:\" + path, Ui.Get<TextBox>(_form, "txtFullBackupFile").Text);
         }
 
-        [Fact]
-        public void DiffFile_ListsItsSetsAndClickingOneSetsTheContentNumber()
+        [Theory]
+        [InlineData(@"Backup\Sales_diff.bak")]
+        [InlineData(@"Backup\SQLBOX_Old\Sales_diff.bak")]
+        public void DiffFile_ListsItsSetsAndClickingOneSetsTheContentNumber(string path)
         {
-            PickFile("chkDiffBackupFile", "btnSelectDiffFile", "Sales_diff.bak");
-            Assert.Equal(@"D:\Backup\Sales_diff.bak", Ui.Get<TextBox>(_form, "txtDiffFile").Text);
+            PickFile("chkDiffBackupFile", "btnSelectDiffFile", path);
+            Assert.Equal(@"D:\" + path, Ui.Get<TextBox>(_form, "txtDiffFile").Text);
             var sets = Ui.Get<DataGridView>(_form, "grdDiffBackups");
             Assert.Equal(new[] { "1", "2" }, sets.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Position"].Value.ToString()));
             sets.CurrentCell = sets.Rows[1].Cells[0];
