@@ -659,6 +659,7 @@ namespace SQLDBRestore
             }
             else
             {
+                _isConnected = false;
                 MessageBox.Show(_errMsg);
             }
         }
