@@ -723,11 +723,8 @@ namespace SQLDBRestore
                 // If either remote value is empty, nothing is browsed.
                 if ((_isConnected && server != null) && (!string.IsNullOrEmpty(_remoteUser) && !string.IsNullOrEmpty(_remotePass)))
                 {
-                    var remoteUser = _remoteUser ?? string.Empty;
-                    var remotePass = _remotePass ?? string.Empty;
-
                     var ofd = new FileSelectDialog();
-                    var show = ofd.ShowDialog(server, remoteUser, remotePass);
+                    var show = ofd.ShowDialog(server, _remoteUser, _remotePass);
                     if (show == DialogResult.OK)
                     {
                         // The dialog returns a UNC path to an administrative share, and the server
@@ -773,11 +770,8 @@ namespace SQLDBRestore
                 isConnected();
                 if ((_isConnected && server != null) && (!string.IsNullOrEmpty(_remoteUser) && !string.IsNullOrEmpty(_remotePass)))
                 {
-                    var remoteUser = _remoteUser ?? string.Empty;
-                    var remotePass = _remotePass ?? string.Empty;
-
                     var ofd = new FileSelectDialog();
-                    var show = ofd.ShowDialog(server, remoteUser, remotePass);
+                    var show = ofd.ShowDialog(server, _remoteUser, _remotePass);
                     if (show == DialogResult.OK)
                     {
                         // Same UNC-to-local rewrite as for the diff file. Example:
@@ -848,7 +842,6 @@ namespace SQLDBRestore
             txtSQLStringArea.Text += RestoreOptionStr(string.Empty);
             DataGridViewRowCollection rows = grdMoveFileNames.Rows;
             var moveFiles = new ArrayList(rows.Count);
-            moveFiles.Clear();
 
             for (int i = 0; i < rows.Count; i++)
             {
