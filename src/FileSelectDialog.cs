@@ -136,7 +136,7 @@ namespace SQLDBRestore
         /// <summary>
         /// The selected file as a UNC path on the server's share, such as \\SRV\D$\bak\x.bak.
         /// </summary>
-        public new string Show()
+        public string SelectedFileName()
         {
             return _fileName;
         }

@@ -731,7 +731,7 @@ namespace SQLDBRestore
                         // must see it as a local path. Example: "\\SRV\D$\bak\x.bak" becomes
                         // "D$\bak\x.bak" once "\\SRV\" is removed, then "D:\bak\x.bak" once the
                         // share's "$" is a colon.
-                        var fileName = ofd.Show();
+                        var fileName = ofd.SelectedFileName();
                         fileName = fileName.Substring(fileName.IndexOf('\\', 2) + 1);
                         fileName = fileName.Substring(0, 1) + ":" + fileName.Substring(2);
                         txtDiffFile.Text = fileName;
@@ -776,7 +776,7 @@ namespace SQLDBRestore
                     {
                         // Same UNC-to-local rewrite as for the diff file. Example:
                         // "\\SRV\E$\f.bak" becomes "E:\f.bak".
-                        var fileName = ofd.Show();
+                        var fileName = ofd.SelectedFileName();
                         fileName = fileName.Substring(fileName.IndexOf('\\', 2) + 1);
                         fileName = fileName.Substring(0, 1) + ":" + fileName.Substring(2);
                         txtFullBackupFile.Text = fileName;
